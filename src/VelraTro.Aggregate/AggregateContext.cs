@@ -181,7 +181,7 @@ namespace VelraTro.Aggregate
         /// <exception cref="Exception">
         /// cex.Message.
         /// </exception>
-        private async Task HandlerRequest(IServiceContext context, string upstreamUrlPath, object parameter, HttpMethod method, Action<HttpRequestMessage, HttpContent> readResponse, Type type = null, CancellationToken cancellationToken = default)
+        private async Task HandlerRequest(IServiceContext context, string upstreamUrlPath, object parameter, HttpMethod method, Func<HttpRequestMessage, HttpContent, Task> readResponse, Type type = null, CancellationToken cancellationToken = default)
         {
             var client = _httpClientFactory.CreateClient("Aggregate");
             var uri = _options.GetDownstreamUri(upstreamUrlPath);
@@ -201,28 +201,28 @@ namespace VelraTro.Aggregate
                     request.Content = new ObjectContent(parameter.GetType(), parameter, MediaType);
                 }
 
-                using (var message = await client.SendAsync(request, cancellationToken).ConfigureAwait(false))
+                try
                 {
-                    try
+                    using (var message = await client.SendAsync(request, cancellationToken).ConfigureAwait(false))
                     {
                         // HTTP 响应代码处理
                         message.EnsureSuccessStatusCode();
-                        readResponse?.Invoke(request, message.Content);
+                        await readResponse(request, message.Content).ConfigureAwait(false);
                     }
-                    catch (HttpRequestException hex)
+                }
+                catch (HttpRequestException hex)
+                {
+                    LogError(request, hex, parameter, null);
+                    throw new FailException("请求失败，请重试", request.RequestUri.AbsoluteUri);
+                }
+                catch (Exception cex)
+                {
+                    if (cex.GetType().Name.Equals("AspectInvocationException"))
                     {
-                        LogError(request, hex, parameter, null);
-                        throw new FailException("请求失败，请重试", request.RequestUri.AbsoluteUri);
+                        cex = cex.InnerException;
                     }
-                    catch (Exception cex)
-                    {
-                        if (cex.GetType().Name.Equals("AspectInvocationException"))
-                        {
-                            cex = cex.InnerException;
-                        }
 
-                        throw new FailException(cex.Message, request.RequestUri.AbsoluteUri);
-                    }
+                    throw new FailException(cex.Message, request.RequestUri.AbsoluteUri);
                 }
             }
         }

@@ -1,5 +1,7 @@
 using VelraTro.Aggregate;
 using VelraTro.Aggregate.Configuration;
+using VelraTro.Model;
+using Microsoft.Extensions.Configuration;
 using Polly;
 using System;
 using System.Linq;
@@ -51,8 +53,20 @@ namespace Microsoft.Extensions.DependencyInjection
             services.AddHttpClient("Aggregate").AddPolicyHandler(policy);
 
             services.AddScoped<AggregateContext>();
+            services.AddHttpContextAccessor();
+            services.AddScoped<IServiceContext, ServiceContext>();
 
             return services;
+        }
+
+        /// <summary>
+        /// Binds the configuration section named after <typeparamref name="T"/> from the IConfiguration registered in the services.
+        /// </summary>
+        public static T GetConfigObject<T>(this IServiceCollection services)
+        {
+            var descriptor = services.LastOrDefault(item => item.ServiceType == typeof(IConfiguration));
+            var configuration = (IConfiguration)(descriptor?.ImplementationInstance ?? descriptor?.ImplementationFactory?.Invoke(null));
+            return configuration == null ? default : configuration.GetSection(typeof(T).Name).Get<T>();
         }
     }
 }
