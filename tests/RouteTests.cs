@@ -12,12 +12,14 @@ namespace VelraTro.Aggregate.Tests
                 Routes = new[]
                 {
                     new ReRoute { UpstreamPathTemplate = "/orders/{everything}", Host = "orders.local", Port = 8080 },
-                    new ReRoute { ServiceName = "users", Scheme = "https", Port = 443 }
+                    new ReRoute { ServiceName = "users", Scheme = "https", Port = 443 },
+                    new ReRoute { ServiceName = "one", Host = "ignored", DownstreamHostAndPorts = new[] { new DownstreamHostAndPort { Host = " d ", Port = 82 } } }
                 }
             };
 
             Assert.Equal("http://orders.local:8080/api/1?x=2", options.GetDownstreamUri("/orders/api/1?x=2").AbsoluteUri);
             Assert.Equal("https://users/api/me", options.GetDownstreamUri("users/api/me").AbsoluteUri);
+            Assert.Equal("http://d:82/x", options.GetDownstreamUri("one/x").AbsoluteUri);
         }
 
         [Fact]
@@ -45,17 +47,6 @@ namespace VelraTro.Aggregate.Tests
 
             Assert.Equal(new[] { "b:81", "c" }, picks.Distinct().OrderBy(host => host));
             Assert.True(picks.Count(host => host == "c") > picks.Count(host => host == "b"));
-        }
-
-        [Fact]
-        public void OneHostInTheList()
-        {
-            var options = new ReRouteOptions
-            {
-                Routes = new[] { new ReRoute { ServiceName = "svc", Host = "ignored", DownstreamHostAndPorts = new[] { new DownstreamHostAndPort { Host = " d ", Port = 82 } } } }
-            };
-
-            Assert.Equal("http://d:82/x", options.GetDownstreamUri("svc/x").AbsoluteUri);
         }
     }
 }
