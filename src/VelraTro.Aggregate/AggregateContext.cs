@@ -54,8 +54,7 @@ namespace VelraTro.Aggregate
 
             await HandlerRequest(context, upstreamUrlPath, parameter, method, async (request, content) =>
            {
-               var respResult = await content.ReadAsAsync<ApiResult>(MediaTypeFormatters, cancellationToken).ConfigureAwait(false);
-               result = respResult;
+               result = await content.ReadAsAsync<ApiResult>(MediaTypeFormatters, cancellationToken).ConfigureAwait(false);
 
                requestUri = request.RequestUri;
                if (result != null && !result.IsSuccessful)
@@ -96,46 +95,46 @@ namespace VelraTro.Aggregate
 
                if (t.IsValueType || t == typeof(string) || t == typeof(DateTime) || t == typeof(DateTimeOffset) || t == typeof(TimeSpan))
                {
-                   var let = await content.ReadAsAsync<ApiResult<ValueResponse<TResponse>>>(MediaTypeFormatters, cancellationToken).ConfigureAwait(false);
+                   var response = await content.ReadAsAsync<ApiResult<ValueResponse<TResponse>>>(MediaTypeFormatters, cancellationToken).ConfigureAwait(false);
 
-                   if (let != null)
+                   if (response != null)
                    {
                        result = new ApiResult<TResponse>()
                        {
-                           ErrorCode = let.ErrorCode,
-                           Data = let.Data != null ? let.Data.Value : default,
-                           Message = let.Message,
-                           ParamErrors = let.ParamErrors
+                           ErrorCode = response.ErrorCode,
+                           Data = response.Data != null ? response.Data.Value : default,
+                           Message = response.Message,
+                           ParamErrors = response.ParamErrors
                        };
                    }
                }
                else if (t == typeof(Exists))
                {
-                   var let = await content.ReadAsAsync<ApiResult<ValueResponse<bool>>>(MediaTypeFormatters, cancellationToken).ConfigureAwait(false);
+                   var response = await content.ReadAsAsync<ApiResult<ValueResponse<bool>>>(MediaTypeFormatters, cancellationToken).ConfigureAwait(false);
 
-                   if (let != null)
+                   if (response != null)
                    {
                        result = new ApiResult<TResponse>()
                        {
-                           ErrorCode = let.ErrorCode,
-                           Data = let.IsSuccessful && let.Data != null ? Exists.Get(let.Data.Value, "已存在", "不存在").ChangeType<TResponse>() : default,
-                           Message = let.Message,
-                           ParamErrors = let.ParamErrors
+                           ErrorCode = response.ErrorCode,
+                           Data = response.IsSuccessful && response.Data != null ? Exists.Get(response.Data.Value, "已存在", "不存在").ChangeType<TResponse>() : default,
+                           Message = response.Message,
+                           ParamErrors = response.ParamErrors
                        };
                    }
                }
                else if (t.Implemented<System.Collections.IEnumerable>())
                {
-                   var let = await content.ReadAsAsync<ApiResult<IEnumerableResult<TResponse>>>(MediaTypeFormatters, cancellationToken).ConfigureAwait(false);
+                   var response = await content.ReadAsAsync<ApiResult<IEnumerableResult<TResponse>>>(MediaTypeFormatters, cancellationToken).ConfigureAwait(false);
 
-                   if (let != null)
+                   if (response != null)
                    {
                        result = new ApiResult<TResponse>()
                        {
-                           ErrorCode = let.ErrorCode,
-                           Data = let.Data != null ? let.Data.Items : default,
-                           Message = let.Message,
-                           ParamErrors = let.ParamErrors
+                           ErrorCode = response.ErrorCode,
+                           Data = response.Data != null ? response.Data.Items : default,
+                           Message = response.Message,
+                           ParamErrors = response.ParamErrors
                        };
                    }
                }
