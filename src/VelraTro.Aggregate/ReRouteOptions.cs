@@ -113,7 +113,7 @@ namespace VelraTro.Aggregate
                 {
                     weightSources = downstreamHostAndPorts.Select(hostAndPort => new WeightFilter<Uri>.WeightSource
                     {
-                        Source = new UriBuilder((downstreamRoute.Scheme), hostAndPort.Host.Trim(), hostAndPort.Port).Uri,
+                        Source = new UriBuilder(downstreamRoute.Scheme, hostAndPort.Host.Trim(), hostAndPort.Port).Uri,
                         Weight = hostAndPort.Weight
                     });
 
@@ -122,13 +122,13 @@ namespace VelraTro.Aggregate
                 else
                 {
                     var hostAndPort = downstreamHostAndPorts.FirstOrDefault();
-                    return new UriBuilder((downstreamRoute.Scheme), hostAndPort.Host.Trim(), hostAndPort.Port).Uri;
+                    return new UriBuilder(downstreamRoute.Scheme, hostAndPort.Host.Trim(), hostAndPort.Port).Uri;
                 }
             }
             else
             {
-                var uriBuilder = new UriBuilder((downstreamRoute.Scheme),
-                    !string.IsNullOrWhiteSpace(downstreamRoute.Host) ? (downstreamRoute.Host.Trim()) : (downstreamRoute.ServiceName.Trim()),
+                var uriBuilder = new UriBuilder(downstreamRoute.Scheme,
+                    !string.IsNullOrWhiteSpace(downstreamRoute.Host) ? downstreamRoute.Host.Trim() : downstreamRoute.ServiceName.Trim(),
                     downstreamRoute.Port);
                 return uriBuilder.Uri;
             }
