@@ -20,10 +20,10 @@ namespace VelraTro.Aggregate
         /// </returns>
         public static async Task<ApiResult> SendAsync(this IServiceProvider service, HttpMethod method, string relativeUri, object parameter = null, Type type = null, CancellationToken cancellationToken = default)
         {
-            var agcon = service.GetRequiredService<AggregateContext>();
-            var servicecon = service.GetRequiredService<IServiceContext>();
+            var aggregateContext = service.GetRequiredService<AggregateContext>();
+            var serviceContext = service.GetRequiredService<IServiceContext>();
 
-            return await agcon.SendAsync<ApiResult>(servicecon, relativeUri, parameter, method, type, cancellationToken).ConfigureAwait(false);
+            return await aggregateContext.SendAsync<ApiResult>(serviceContext, relativeUri, parameter, method, type, cancellationToken).ConfigureAwait(false);
         }
 
         /// <summary>
@@ -40,10 +40,10 @@ namespace VelraTro.Aggregate
         /// </returns>
         public static async Task<ApiResult<TResponse>> SendAsync<TResponse>(this IServiceProvider service, HttpMethod method, string relativeUri, object parameter = null, Type type = null, CancellationToken cancellationToken = default)
         {
-            AggregateContext agcon = service.GetRequiredService<AggregateContext>();
-            IServiceContext servicecon = service.GetRequiredService<IServiceContext>();
+            AggregateContext aggregateContext = service.GetRequiredService<AggregateContext>();
+            IServiceContext serviceContext = service.GetRequiredService<IServiceContext>();
 
-            return await agcon.SendAsync<TResponse>(servicecon, relativeUri, parameter, method, type, cancellationToken).ConfigureAwait(false);
+            return await aggregateContext.SendAsync<TResponse>(serviceContext, relativeUri, parameter, method, type, cancellationToken).ConfigureAwait(false);
         }
     }
 }

@@ -10,16 +10,16 @@ namespace Microsoft.AspNetCore.Mvc
     {
         public static async Task<ApiResult> SendAsync(this ControllerContext context, HttpMethod method, string relativeUri, object parameter = null)
         {
-            var coreCtx = context.HttpContext.GetRequiredService<IServiceContext>();
+            var serviceCtx = context.HttpContext.GetRequiredService<IServiceContext>();
             var aggregateCtx = context.HttpContext.GetRequiredService<AggregateContext>();
-            return await aggregateCtx.SendAsync<ApiResult>(coreCtx, relativeUri, parameter, method, context.ActionDescriptor.ControllerTypeInfo.AsType()).ConfigureAwait(false);
+            return await aggregateCtx.SendAsync<ApiResult>(serviceCtx, relativeUri, parameter, method, context.ActionDescriptor.ControllerTypeInfo.AsType()).ConfigureAwait(false);
         }
 
         public static async Task<ApiResult<TResponse>> SendAsync<TResponse>(this ControllerContext context, HttpMethod method, string relativeUri, object parameter = null)
         {
-            var coreCtx = context.HttpContext.GetRequiredService<IServiceContext>();
+            var serviceCtx = context.HttpContext.GetRequiredService<IServiceContext>();
             var aggregateCtx = context.HttpContext.GetRequiredService<AggregateContext>();
-            return await aggregateCtx.SendAsync<TResponse>(coreCtx, relativeUri, parameter, method, context.ActionDescriptor.ControllerTypeInfo.AsType()).ConfigureAwait(false);
+            return await aggregateCtx.SendAsync<TResponse>(serviceCtx, relativeUri, parameter, method, context.ActionDescriptor.ControllerTypeInfo.AsType()).ConfigureAwait(false);
         }
     }
 }
